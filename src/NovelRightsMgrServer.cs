@@ -301,6 +301,7 @@ namespace NovelRightsMgrServer
                 }
                 else
                 {
+                    msgLoginRet.RequestID = msgLoginReq.RequestID;
                     msgLoginRet.LoginResult = false;
                     msgLoginRet.ErrorInfo = info?.Message ?? "";
                 }
@@ -334,6 +335,7 @@ namespace NovelRightsMgrServer
                 };
                 var result = UserDao?.Logout(req); ;
                 msgRightsMgrServer_LogoutResult_Event msgLogoutRet = new msgRightsMgrServer_LogoutResult_Event();
+                msgLogoutRet.UserToken = msgLogout.UserToken;
                 var info = result.Result;
                 if (info?.Success ?? false)
                 {

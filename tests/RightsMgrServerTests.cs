@@ -122,5 +122,64 @@ namespace NovelRightsMgrServer.Tests
             Assert.True(ret.LoginResult);
             Assert.Matches(@"^2;doctor;\d{14};2;Diagnose;Prescribe;$", NovelCrypto.NovelCrypto.Decryption(ret.UserToken, TestBusNode.PublicKey));
         }
+
+        [Fact]
+        public void IsValidUser_TokenFromLogin_IsValid()
+        {
+            string strToken = testNode.Login("nurse", "nurse123").UserToken;
+
+            var ret = testNode.IsValidUser(strToken);
+
+            Assert.True(ret.ValidResult);
+            Assert.Equal(strToken, ret.UserToken);
+        }
+
+        [Fact]
+        public void Logout_LoggedInUser_DropsTokenAndAllowsLoginAgain()
+        {
+            string strToken = testNode.Login("admin", "admin123").UserToken;
+
+            Assert.True(testNode.Logout("admin", strToken).LogoutResult);
+            Assert.False(testNode.IsValidUser(strToken).ValidResult);
+            Assert.True(testNode.Login("admin", "admin123").LoginResult);
+        }
+
+        [Fact]
+        public void NodeLeaving_DropsOnlyTheUsersItLoggedIn()
+        {
+            string strStayToken = testNode.Login("pharmacist", "pharmacist123").UserToken;
+            TestBusNode leavingNode = new TestBusNode("RightsMgrLeavingNode");
+            string strLeftToken = leavingNode.Login("guest", "guest123").UserToken;
+
+            leavingNode.BusNode.UnInit();
+
+            Assert.True(testNode.QueueUnregist.TryTake(out string sNodeName, 5000));
+            Assert.Equal("RightsMgrLeavingNode", sNodeName);
+            Assert.False(testNode.IsValidUser(strLeftToken).ValidResult);
+            Assert.True(testNode.IsValidUser(strStayToken).ValidResult);
+            Assert.True(testNode.Login("guest", "guest123").LoginResult);
+        }
+
+        [Fact]
+        public void RefusedCommands_AnswerFalseWithReason()
+        {
+            var refused = testNode.Login("radiologist", "wrong");
+            Assert.False(refused.LoginResult);
+            Assert.Equal("密码错误", refused.ErrorInfo);
+
+            string strToken = testNode.Login("radiologist", "radiologist123").UserToken;
+            var second = testNode.Login("radiologist", "radiologist123");
+            Assert.False(second.LoginResult);
+            Assert.Equal("当前用户已登录，不能重复登录", second.ErrorInfo);
+
+            var wrongToken = testNode.Logout("radiologist", "wrong-token");
+            Assert.False(wrongToken.LogoutResult);
+            Assert.Equal("当前用户未登录，不能登出", wrongToken.ErrorInfo);
+            Assert.False(testNode.Logout("nobody", strToken).LogoutResult);
+
+            var unknown = testNode.IsValidUser("unknown-token");
+            Assert.False(unknown.ValidResult);
+            Assert.Equal("unknown-token", unknown.UserToken);
+        }
     }
 }
