@@ -116,8 +116,8 @@ namespace NovelRightsMgrServer
             NovelBusNodeSocket BusNode = new NovelBusNodeSocket("NovelRightsMgrServer");
             if (BusNode != null)
             {
-                BusNode.BusNodeNotify = (INovelBusNodeNotify)this;
-                bResult = BusNode.Init(IP, (int)uPort, nHeartTimeoutTime);
+                BusNode.BusNodeNotify = this;
+                bResult = BusNode.Init(IP, uPort, nHeartTimeoutTime);
 
             }
             return bResult;
@@ -333,7 +333,7 @@ namespace NovelRightsMgrServer
                     LoginName = msgLogout.UserName,
                     UserID = dictUserInfo[msgLogout.UserName].UserID,
                 };
-                var result = UserDao?.Logout(req); ;
+                var result = UserDao?.Logout(req);
                 msgRightsMgrServer_LogoutResult_Event msgLogoutRet = new msgRightsMgrServer_LogoutResult_Event();
                 msgLogoutRet.UserToken = msgLogout.UserToken;
                 var info = result.Result;
