@@ -411,12 +411,12 @@ namespace NovelRightsMgrServer
         /// <param name="busMessage"></param>
         public void onRevDBLogoutEventMsg(INovelBusNode BusNode, BusMessage busMessage)
         {
-            NovelDBAccess.msgDataServerRsp msgLoginRes = NovelDBAccess.msgDataServerRsp.Parser.ParseFrom(busMessage.pData);
+            NovelDBAccess.msgDataServerRsp msgLogoutRes = NovelDBAccess.msgDataServerRsp.Parser.ParseFrom(busMessage.pData);
             msgRightsMgrServer_LogoutResult_Event msgLogoutRet = new msgRightsMgrServer_LogoutResult_Event();
-            var info = Novel.CommonUtil.Helpers.JsonHelper.Deserialize<UserResponse>(msgLoginRes.JsonRsp[0]);
+            var info = Novel.CommonUtil.Helpers.JsonHelper.Deserialize<UserResponse>(msgLogoutRes.JsonRsp[0]);
             msgLogoutRet.UserToken = dictUserInfo[info.LoginName].UserToken;
             //登出权限管理系统成功时
-            if (msgLoginRes.Status)
+            if (msgLogoutRes.Status)
             {
                 msgLogoutRet.LogoutResult = true;
                 //移出用户认证信息
@@ -425,7 +425,7 @@ namespace NovelRightsMgrServer
             else//登出权限管理系统失败
             {
                 msgLogoutRet.LogoutResult = false;
-                msgLogoutRet.ErrorInfo = msgLoginRes.Msg;
+                msgLogoutRet.ErrorInfo = msgLogoutRes.Msg;
 
             }
             BusNode.BroadcastMessage("RightsMgrServer_LogoutResult_Event", BusNode.BusNodeName, msgLogoutRet.ToByteArray());
